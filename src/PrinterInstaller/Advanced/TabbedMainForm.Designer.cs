@@ -73,6 +73,7 @@ namespace PrinterInstaller.Advanced
 				if (!isExportedInstance && !exeName.Contains("驅動安裝"))
 				{
 					tabControl.TabPages.Remove(tabInstall);
+					tabDrivers.Show();
 				}
 			};
 
