@@ -21,7 +21,7 @@ namespace PrinterInstaller_Advanced.Tests
         {
             spooler = Path.Combine(folder, "spooler");
             Directory.CreateDirectory(folder);
-            File.WriteAllLines(Path.Combine(folder, "demo.inf"), new[] { "[Models]", "\"Demo LaserJet 100\" = Demo100", "  \"Demo ColorJet 200\"=Demo200" });
+            File.WriteAllLines(Path.Combine(folder, "demo.inf"), new[] { "[Models]", "\"Demo LaserJet 100\" = Demo100", "  \"Demo ColorJet 200 (PCL6)\"=Demo200" });
             File.WriteAllLines(Path.Combine(folder, "other.inf"), new[] { "\"Other Printer X\" = OtherX" });
             File.WriteAllLines(Path.Combine(folder, "empty.inf"), new[] { "[Version]", "Signature=\"$Windows NT$\"" });
             Directory.SetCurrentDirectory(folder);
@@ -56,7 +56,7 @@ namespace PrinterInstaller_Advanced.Tests
                 Assert.Equal(new[] { "demo.inf", "other.inf" }, Field<ListBox>(form, "infListBox").Items.Cast<string>().OrderBy(n => n));
                 File.WriteAllLines(Path.Combine(folder, "new.inf"), new[] { "\"New Model\" = New" });
                 Find<Button>(form, "掃描 INF").PerformClick();
-                Assert.Equal(new[] { "Demo ColorJet 200 (demo.inf)", "Demo LaserJet 100 (demo.inf)", "New Model (new.inf)", "Other Printer X (other.inf)" },
+                Assert.Equal(new[] { "Demo ColorJet 200 (PCL6) (demo.inf)", "Demo LaserJet 100 (demo.inf)", "New Model (new.inf)", "Other Printer X (other.inf)" },
                     Field<ComboBox>(form, "driverSelector").Items.Cast<string>().OrderBy(n => n));
             });
         }
@@ -68,7 +68,7 @@ namespace PrinterInstaller_Advanced.Tests
             {
                 var drivers = Field<ComboBox>(form, "driverSelector");
                 Field<TabPage>(form, "tabDrivers").Controls.OfType<TextBox>().Single().Text = "COLORJET";
-                Assert.Equal(new[] { "Demo ColorJet 200 (demo.inf)" }, drivers.Items.Cast<string>());
+                Assert.Equal(new[] { "Demo ColorJet 200 (PCL6) (demo.inf)" }, drivers.Items.Cast<string>());
                 Assert.Equal(0, drivers.SelectedIndex);
             });
         }
@@ -82,14 +82,14 @@ namespace PrinterInstaller_Advanced.Tests
             {
                 var messages = Show(form =>
                 {
-                    Field<ComboBox>(form, "driverSelector").SelectedItem = "Other Printer X (other.inf)";
+                    Field<ComboBox>(form, "driverSelector").SelectedItem = "Demo ColorJet 200 (PCL6) (demo.inf)";
                     Field<CheckBox>(form, "checkOpenPreferences").Checked = true;
                     Field<CheckBox>(form, "checkSetAsDefault").Checked = false;
                     Find<Button>(form, "匯出").PerformClick();
                 });
                 Assert.Equal(new[] { "✅ 匯出完成，請將安裝檔與 install.config 一起提供使用者。" }, messages);
                 Assert.Equal(File.ReadAllBytes(Application.ExecutablePath), File.ReadAllBytes(exe));
-                Assert.Equal(new[] { "MODEL=Other Printer X", "INF=other.inf", "OPEN_PROPERTIES=0", "OPEN_PREFERENCES=1", "SET_DEFAULT=0", "MODE=manual" },
+                Assert.Equal(new[] { "MODEL=Demo ColorJet 200 (PCL6)", "INF=demo.inf", "OPEN_PROPERTIES=0", "OPEN_PREFERENCES=1", "SET_DEFAULT=0", "MODE=manual" },
                     File.ReadAllLines(config));
             }
             finally
@@ -122,45 +122,52 @@ namespace PrinterInstaller_Advanced.Tests
         }
 
         [Fact]
-        public void InstallUsesTheDriverChosenOnTabTwoAndAnExistingPort()
+        public void InstallUsesTheDriverChosenOnTabTwoAndAnExistingPortAndReportsAFailedDriverInstall()
         {
             Directory.CreateDirectory(spooler);
             File.WriteAllLines(Path.Combine(spooler, "ports"), new[] { "IP_127.0.0.1\t127.0.0.1\t9100" });
             var messages = Show(form =>
             {
-                Field<ComboBox>(form, "driverSelector").SelectedItem = "Demo ColorJet 200 (demo.inf)";
+                var drivers = Field<ComboBox>(form, "driverSelector");
+                var install = Field<Button>(form, "installButton");
                 Field<TextBox>(form, "ipInput").Text = "127.0.0.1";
-                Field<Button>(form, "installButton").PerformClick();
+                drivers.SelectedItem = "Other Printer X (other.inf)";
+                File.Delete(Path.Combine(folder, "other.inf"));
+                install.PerformClick();
+                drivers.SelectedItem = "Demo ColorJet 200 (PCL6) (demo.inf)";
+                install.PerformClick();
             });
-            Assert.Equal(new[] { "✅ 安裝完成。" }, messages);
+            Assert.Equal(new[] { "安裝失敗：無法安裝驅動程式 Other Printer X（結束代碼 2）。", "✅ 安裝完成。" }, messages);
             Assert.Equal(new[] { "IP_127.0.0.1\t127.0.0.1\t9100" }, State("ports"));
-            Assert.Equal(new[] { "Demo ColorJet 200\tIP_127.0.0.1\tDemo ColorJet 200" }, State("printers"));
-            Assert.Equal(new[] { "Demo ColorJet 200" }, State("default"));
+            Assert.Equal(new[] { "Demo ColorJet 200 (PCL6)\tIP_127.0.0.1\tDemo ColorJet 200 (PCL6)" }, State("printers"));
+            Assert.Equal(new[] { "Demo ColorJet 200 (PCL6)" }, State("default"));
         }
 
         [Fact]
-        public void ExportedCopyOpensAsItsConfigSaysAndExportsAOneClickInstaller()
+        public void ExportedCopyOpensAsItsConfigSaysAndExportsAOneClickInstallerWithItsOwnConfig()
         {
-            string config = Path.Combine(folder, "install.config");
+            var manual = new[] { "MODEL=Demo ColorJet 200 (PCL6)", "INF=demo.inf", "OPEN_PROPERTIES=0", "OPEN_PREFERENCES=1", "SET_DEFAULT=0", "MODE=manual" };
+            string config = Path.Combine(folder, "驅動安裝(127.0.0.1).config");
             string oneClick = Path.Combine(folder, "驅動安裝(127.0.0.1).exe");
-            RunCopy("驅動安裝.exe", new[] { "MODEL=Demo ColorJet 200", "INF=demo.inf", "OPEN_PROPERTIES=0", "OPEN_PREFERENCES=1", "SET_DEFAULT=0", "MODE=manual" }, copy =>
+            RunCopy("驅動安裝.exe", "install.config", manual, copy =>
             {
                 Click(278, 57);
                 Xdotool("type 127.0.0.1");
                 Click(131, 11);
                 Click(30, 329);
                 Click(84, 364);
-                WaitFor(() => File.ReadAllLines(config).Contains("IP=127.0.0.1"));
+                WaitFor(() => File.Exists(config) && File.ReadAllLines(config).Contains("IP=127.0.0.1"));
             });
-            Assert.Equal(new[] { "MODEL=Demo ColorJet 200", "INF=demo.inf", "OPEN_PROPERTIES=0", "OPEN_PREFERENCES=1", "SET_DEFAULT=0", "MODE=auto", "IP=127.0.0.1" },
+            Assert.Equal(new[] { "MODEL=Demo ColorJet 200 (PCL6)", "INF=demo.inf", "OPEN_PROPERTIES=0", "OPEN_PREFERENCES=1", "SET_DEFAULT=0", "MODE=auto", "IP=127.0.0.1" },
                 File.ReadAllLines(config));
+            Assert.Equal(manual, File.ReadAllLines(Path.Combine(folder, "install.config")));
             Assert.Equal(File.ReadAllBytes(typeof(TabbedMainForm).Assembly.Location), File.ReadAllBytes(oneClick));
         }
 
         [Fact]
         public void ExportedCopyInstallsItsDriverWithTheTickedOptions()
         {
-            RunCopy("驅動安裝.exe", new[] { "MODEL=Other Printer X", "INF=other.inf", "OPEN_PROPERTIES=1", "OPEN_PREFERENCES=1", "SET_DEFAULT=1", "MODE=manual" }, copy =>
+            RunCopy("驅動安裝.exe", "install.config", new[] { "MODEL=Other Printer X", "INF=other.inf", "OPEN_PROPERTIES=1", "OPEN_PREFERENCES=1", "SET_DEFAULT=1", "MODE=manual" }, copy =>
             {
                 Click(278, 57);
                 Xdotool("type 127.0.0.1");
@@ -176,7 +183,7 @@ namespace PrinterInstaller_Advanced.Tests
         [Fact]
         public void OneClickCopyInstallsWithoutAClickAndExits()
         {
-            RunCopy("驅動安裝(127.0.0.1).exe", new[] { "MODEL=Demo LaserJet 100", "INF=demo.inf", "OPEN_PROPERTIES=0", "OPEN_PREFERENCES=0", "SET_DEFAULT=1", "MODE=auto", "IP=127.0.0.1" },
+            RunCopy("驅動安裝(127.0.0.1).exe", "驅動安裝(127.0.0.1).config", new[] { "MODEL=Demo LaserJet 100", "INF=demo.inf", "OPEN_PROPERTIES=0", "OPEN_PREFERENCES=0", "SET_DEFAULT=1", "MODE=auto", "IP=127.0.0.1" },
                 copy => Assert.True(copy.WaitForExit(60000)));
             Assert.Equal(new[] { "Demo LaserJet 100\tIP_127.0.0.1\tDemo LaserJet 100" }, State("printers"));
             Assert.Equal(new[] { "Demo LaserJet 100" }, State("default"));
@@ -216,11 +223,11 @@ namespace PrinterInstaller_Advanced.Tests
             return messages;
         }
 
-        // Starts the program, copied into the folder under exeName beside its install.config, as its own mono process.
-        private void RunCopy(string exeName, string[] config, Action<Process> act)
+        // Starts the program, copied into the folder under exeName beside its config file, as its own mono process.
+        private void RunCopy(string exeName, string configName, string[] config, Action<Process> act)
         {
             File.Copy(typeof(TabbedMainForm).Assembly.Location, Path.Combine(folder, exeName));
-            File.WriteAllLines(Path.Combine(folder, "install.config"), config);
+            File.WriteAllLines(Path.Combine(folder, configName), config);
             string desktop = WindowAt(300, 260);
             var copy = Process.Start(new ProcessStartInfo("mono", "\"" + exeName + "\"") { WorkingDirectory = folder, UseShellExecute = false });
             try

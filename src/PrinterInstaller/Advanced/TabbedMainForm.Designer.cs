@@ -228,8 +228,8 @@ namespace PrinterInstaller.Advanced
         }
 
         var parts = driverSelector.SelectedItem.ToString().Split(new[] { " (" }, StringSplitOptions.None);
-        model = parts[0];
-        inf = parts[1].TrimEnd(')');
+        model = string.Join(" (", parts.Take(parts.Length - 1));
+        inf = parts[parts.Length - 1].TrimEnd(')');
     }
 
     string portName = "IP_" + ip;
@@ -244,19 +244,23 @@ namespace PrinterInstaller.Advanced
         var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_TCPIPPrinterPort");
         if (!searcher.Get().Cast<ManagementObject>().Any(p => p["Name"].ToString() == portName))
         {
-            Process.Start(new ProcessStartInfo("cmd.exe", "/c " + portCmd)
+            var portProc = Process.Start(new ProcessStartInfo("cmd.exe", "/c " + portCmd)
             {
                 UseShellExecute = false,
                 CreateNoWindow = true
-            }).WaitForExit();
+            });
+            portProc.WaitForExit();
+            if (portProc.ExitCode != 0) throw new Exception("無法建立連接埠 " + portName + "（結束代碼 " + portProc.ExitCode + "）。");
         }
 
         installProgress.Value = 50;
-        Process.Start(new ProcessStartInfo("rundll32.exe", installCmd)
+        var installProc = Process.Start(new ProcessStartInfo("rundll32.exe", installCmd)
         {
             UseShellExecute = false,
             CreateNoWindow = true
-        }).WaitForExit();
+        });
+        installProc.WaitForExit();
+        if (installProc.ExitCode != 0) throw new Exception("無法安裝驅動程式 " + model + "（結束代碼 " + installProc.ExitCode + "）。");
 
         installProgress.Value = 100;
 
@@ -341,8 +345,8 @@ namespace PrinterInstaller.Advanced
             }
 
             var parts = driverSelector.SelectedItem.ToString().Split(new[] { " (" }, StringSplitOptions.None);
-            var model = parts[0];
-            var inf = parts[1].TrimEnd(')');
+            var model = string.Join(" (", parts.Take(parts.Length - 1));
+            var inf = parts[parts.Length - 1].TrimEnd(')');
             var ip = ipInput.Text.Trim();
             WriteExportFilesInternal(model, inf, ip);
         }
@@ -356,8 +360,8 @@ namespace PrinterInstaller.Advanced
             }
 
             var parts = driverSelector.SelectedItem.ToString().Split(new[] { " (" }, StringSplitOptions.None);
-            var model = parts[0];
-            var inf = parts[1].TrimEnd(')');
+            var model = string.Join(" (", parts.Take(parts.Length - 1));
+            var inf = parts[parts.Length - 1].TrimEnd(')');
             WriteExportFilesInternal(model, inf, null);
         }
 
@@ -439,6 +443,7 @@ namespace PrinterInstaller.Advanced
             ScanInfFiles(null, null);
             string configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "install.config");
             string exeName = Path.GetFileName(Application.ExecutablePath).ToLower();
+            if (exeName.StartsWith("驅動安裝(")) configPath = Path.ChangeExtension(Application.ExecutablePath, ".config");
 
             if (!File.Exists(configPath)) return;
             if (!exeName.Contains("mivario") && !exeName.StartsWith("驅動安裝")) return;
@@ -491,7 +496,7 @@ namespace PrinterInstaller.Advanced
                 bool isIPIncluded = !string.IsNullOrWhiteSpace(ip);
                 string exeName = isIPIncluded ? $"驅動安裝({ip}).exe" : "驅動安裝.exe";
                 string targetExe = Path.Combine(currentDir, exeName);
-                string configPath = Path.Combine(currentDir, "install.config");
+                string configPath = isIPIncluded ? Path.ChangeExtension(targetExe, ".config") : Path.Combine(currentDir, "install.config");
 
                 File.Copy(sourceExe, targetExe, true);
 
@@ -510,7 +515,7 @@ namespace PrinterInstaller.Advanced
 
                 File.WriteAllLines(configPath, configLines);
 
-                MessageBox.Show("✅ 匯出完成，請將安裝檔與 install.config 一起提供使用者。", "匯出成功");
+                MessageBox.Show("✅ 匯出完成，請將安裝檔與 " + Path.GetFileName(configPath) + " 一起提供使用者。", "匯出成功");
             }
             catch (Exception ex)
             {
