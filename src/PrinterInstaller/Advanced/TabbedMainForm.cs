@@ -66,7 +66,7 @@ namespace PrinterInstaller.Advanced
 
             this.Load += (s, e) =>
             {
-                LoadEmbeddedConfigInternal();
+                LoadEmbeddedConfig();
 
 				// ✅ 若非匯出檔，隱藏第一頁
 				string exeName = Path.GetFileName(Application.ExecutablePath).ToLower();
@@ -348,7 +348,7 @@ namespace PrinterInstaller.Advanced
             var model = string.Join(" (", parts.Take(parts.Length - 1));
             var inf = parts[parts.Length - 1].TrimEnd(')');
             var ip = ipInput.Text.Trim();
-            WriteExportFilesInternal(model, inf, ip);
+            WriteExportFiles(model, inf, ip);
         }
 
         private void ExportInstallerWithoutIP(object sender, EventArgs e)
@@ -362,7 +362,7 @@ namespace PrinterInstaller.Advanced
             var parts = driverSelector.SelectedItem.ToString().Split(new[] { " (" }, StringSplitOptions.None);
             var model = string.Join(" (", parts.Take(parts.Length - 1));
             var inf = parts[parts.Length - 1].TrimEnd(')');
-            WriteExportFilesInternal(model, inf, null);
+            WriteExportFiles(model, inf, null);
         }
 
         private void ScanInfFiles(object sender, EventArgs e)
@@ -438,7 +438,7 @@ namespace PrinterInstaller.Advanced
 }
 
 
-		private void LoadEmbeddedConfigInternal()
+		private void LoadEmbeddedConfig()
         {
             ScanInfFiles(null, null);
             string configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "install.config");
@@ -487,7 +487,7 @@ namespace PrinterInstaller.Advanced
         }
 
 
-        private void WriteExportFilesInternal(string model, string infName, string ip)
+        private void WriteExportFiles(string model, string infName, string ip)
         {
             try
             {
