@@ -68,7 +68,7 @@ namespace PrinterInstaller.Advanced
             {
                 LoadEmbeddedConfig();
 
-				// ✅ 若非匯出檔，隱藏第一頁
+				// 若非匯出檔，隱藏第一頁
 				string exeName = Path.GetFileName(Application.ExecutablePath).ToLower();
 				if (!isExportedInstance && !exeName.Contains("驅動安裝"))
 				{
@@ -77,7 +77,7 @@ namespace PrinterInstaller.Advanced
 				}
 			};
 
-            // ✅ 自動安裝（支援匯出與單機安裝）
+            // 自動安裝（支援匯出與單機安裝）
             if (autoInstallMode && isExportedInstance && Path.GetFileName(Application.ExecutablePath).ToLower().Contains("("))
             {
                 this.Shown += (s, e) => installButton.PerformClick();
@@ -142,9 +142,8 @@ namespace PrinterInstaller.Advanced
 
             infListBox = new ListBox() { Location = new Point(20, 60), Size = new Size(530, 120) };
 			
-			// ✅ 加上篩選欄位
+			// 篩選欄位
 			Label filterLabel = new Label() { Text = "篩選：", Location = new Point(20, 203), Size = new Size(50, 23), TextAlign = ContentAlignment.MiddleLeft };
-			// 調整關鍵字輸入欄
 			TextBox filterBox = new TextBox() { Location = new Point(80, 200), Width = 350, Height = 23 };
 
 			filterBox.TextChanged += (s, e) =>
